@@ -85,9 +85,7 @@ public class APIGatewayAuditloggingService(
     /// </summary>
     public IList<ObjectHistoryModel> ObjectHistory(ObjectHistorySearchModel model, int clientId, string userId, PartTypeEnum partTypeEnum, string[] actionList = null)
     {
-        // The limit is Page * RecordPerPage, not RecordPerPage: page 3 of 10 skips 20 and then
-        // takes up to 30.
-        var rangeCount = (model.Page * model.RecordPerPage);
+        var rangeCount = (model.RecordPerPage);
         var skip = (model.Page - 1) * model.RecordPerPage;
         var partType = Enum.GetName(typeof(PartTypeEnum), partTypeEnum);
         string[] defaultActions = ["Insert", "Edit"];
@@ -99,7 +97,7 @@ public class APIGatewayAuditloggingService(
         var filter = listfilter.And(new List<FilterDefinition<APIGatewayAuditlogging>>
         {
             listfilter.Eq(x => x.Controller, partType),
-            listfilter.Regex(x => x.ResponseBody, new BsonRegularExpression($"'{FirstCharToLowerCase(partType)}Id':{model.Id}")),
+            listfilter.Regex(x => x.ResponseBody, new BsonRegularExpression($"'{FirstCharToLowerCase(partType)}Id':{model.Id}\\b")),
             listfilter.Eq(x => x.ClientId, clientId),
             listfilter.Eq(x => x.EndPoint, EndPoint),
             listfilter.In(x => x.ActionResult, actionList),

@@ -27,5 +27,5 @@ public static class IPInfoInterceptor
             throw new Exception("request action faild", ex);
         }
     }
-    private static readonly string ApiBaseUri = "https://ipinfo.io/";
+    public static string ApiBaseUri = "https://ipinfo.io/";
 }
