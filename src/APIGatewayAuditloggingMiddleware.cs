@@ -68,16 +68,15 @@ public class APIGatewayAuditloggingMiddleware
         httpContext.Request.EnableBuffering();
         var requestBody = await new StreamReader(httpContext.Request.Body).ReadToEndAsync();
         httpContext.Request.Body.Position = 0;
-        // Controller and ActionResult index url[1] and url[2], so a path with fewer than two
-        // segments throws here.
+        // A path with fewer than two segments leaves Controller or ActionResult empty.
         var log = new APIGatewayAuditlogging
         {
             EndPoint = EndPoint,
             ClientId = GetClientId(httpContext),
             UserId = GetUserId(httpContext),
             ActionType = httpContext.Request.Method,
-            Controller = url[1],
-            ActionResult = url[2],
+            Controller = url.Length > 1 ? url[1] : "",
+            ActionResult = url.Length > 2 ? url[2] : "",
             IP = httpContext?.Connection.RemoteIpAddress?.ToString() ?? "",
             RequestBody = requestBody.Replace("\"", "'"),
             Key = key,
@@ -91,11 +90,18 @@ public class APIGatewayAuditloggingMiddleware
         using (var newResponseBody = new MemoryStream())
         {
             // The response is captured in memory so its text can be logged, then copied to the
-            // real stream; the original Body is not put back afterwards.
+            // real stream; the original Body is put back even when next throws.
             response.Body = newResponseBody;
-            await next.Invoke(httpContext);
+            try
+            {
+                await next.Invoke(httpContext);
+            }
+            finally
+            {
+                response.Body = originalResponseBody;
+            }
             newResponseBody.Seek(0, SeekOrigin.Begin);
-            var responseBodyText = await new StreamReader(response.Body).ReadToEndAsync();
+            var responseBodyText = await new StreamReader(newResponseBody).ReadToEndAsync();
             newResponseBody.Seek(0, SeekOrigin.Begin);
             await newResponseBody.CopyToAsync(originalResponseBody);
             log.ResponseBody = responseBodyText.Replace("\"", "'");

@@ -102,8 +102,8 @@ public class APIGatewayAuditloggingService(
             listfilter.Eq(x => x.EndPoint, EndPoint),
             listfilter.In(x => x.ActionResult, actionList),
         });
-        // No sort is applied, so the order follows the store's natural order.
-        var log = auditLog.Find(filter).Skip(skip).Limit(rangeCount).ToList();
+        // Sorted by Id, the order of creation, so pages neither overlap nor miss entries.
+        var log = auditLog.Find(filter).SortBy(x => x.Id).Skip(skip).Limit(rangeCount).ToList();
         var items = new List<ObjectHistoryModel>();
         foreach (var item in log)
         {

@@ -1,5 +1,6 @@
 using Xunit;
 using System.Net.Http.Json;
+using System.Security.Claims;
 using System.Text.Json;
 using Log;
 using Log.IPInfoSection;
@@ -12,6 +13,7 @@ using Model.ClientUserSection;
 using Mongo;
 using MongoDB.Bson;
 using MongoDB.Driver;
+using Wangkanai.Detection.Services;
 
 namespace Tests;
 
@@ -47,6 +49,15 @@ public class AuditLoggingTests(Hosts hosts) : IClassFixture<Hosts>
 
         var log = Assert.Single(Audits("audit-user"), a => a.Controller == "Order");
         Assert.Equal(("Insert", 42, 7, "{'orderId':42}", "{'orderId':42}", 200), (log.ActionResult, log.Key, log.ClientId.Value, log.RequestBody, log.ResponseBody, log.StatusCode));
+
+        Assert.Equal(System.Net.HttpStatusCode.NotFound, (await client.GetAsync("/Order")).StatusCode);
+        var context = new DefaultHttpContext { User = new ClaimsPrincipal(new ClaimsIdentity([new Claim(ClaimTypes.NameIdentifier, "audit-user")])) };
+        context.Request.Path = "/Order/Insert/1";
+        var body = context.Response.Body;
+        var middleware = ActivatorUtilities.CreateInstance<APIGatewayAuditloggingMiddleware>(hosts.Factory.Services, (RequestDelegate)(_ => throw new InvalidOperationException()));
+        using var scope = hosts.Factory.Services.CreateScope();
+        await Assert.ThrowsAsync<InvalidOperationException>(() => middleware.InvokeAsync(context, scope.ServiceProvider.GetRequiredService<IDetectionService>()));
+        Assert.Same(body, context.Response.Body);
     }
 
     [Fact]
