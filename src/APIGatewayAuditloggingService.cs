@@ -85,7 +85,7 @@ public class APIGatewayAuditloggingService(
     /// </summary>
     public IList<ObjectHistoryModel> ObjectHistory(ObjectHistorySearchModel model, int clientId, string userId, PartTypeEnum partTypeEnum, string[] actionList = null)
     {
-        var rangeCount = (model.RecordPerPage);
+        var rangeCount = model.RecordPerPage;
         var skip = (model.Page - 1) * model.RecordPerPage;
         var partType = Enum.GetName(typeof(PartTypeEnum), partTypeEnum);
         string[] defaultActions = ["Insert", "Edit"];
@@ -107,7 +107,7 @@ public class APIGatewayAuditloggingService(
         var items = new List<ObjectHistoryModel>();
         foreach (var item in log)
         {
-            var model1 = new ObjectHistoryModel
+            items.Add(new ObjectHistoryModel
             {
                 ActionResult = item.ActionResult,
                 Browser = item.Browser,
@@ -117,8 +117,7 @@ public class APIGatewayAuditloggingService(
                 Device = item.Device.ToLower(),
                 Platform = item.Platform,
                 User = ClientUser(item.UserId).Result
-            };
-            items.Add(model1);
+            });
         }
         return items;
     }
@@ -176,7 +175,7 @@ public class APIGatewayAuditloggingService(
         {
             return null;
         }
-        var user = new
+        return new
         {
             clientUser.Name,
             clientUser.UserName,
@@ -185,7 +184,6 @@ public class APIGatewayAuditloggingService(
             clientUser.GenderId,
             clientUser.PhoneNumber,
         };
-        return user;
     }
     /// <summary>
     /// The url parameter receives the looked-up IP, not a full address.
